@@ -1,0 +1,8 @@
+namespace DorreDor.Contracts;
+
+/// <summary>
+/// Empty class with no members; nothing in these files refers to it.
+/// </summary>
+public class Class1
+{
+}

@@ -1,0 +1,3 @@
+namespace DorreDor.Infrastructure.Networking;
+
+public class Class1;
