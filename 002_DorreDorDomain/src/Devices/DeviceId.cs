@@ -49,10 +49,10 @@ public readonly record struct DeviceId
         // "R1-AB12-CD34-EF56", so equality compares normalized forms.
         var normalized = value.Trim().ToUpperInvariant();
 
-        // Length 15 is "R1-" plus three 4-character groups and two dashes; dashes must sit at
-        // indexes 6 and 11, e.g. "R1-AB12-CD34-EF56".
-        if (normalized.Length != 15 || !normalized.StartsWith("R1-", StringComparison.Ordinal) ||
-            normalized[6] != '-' || normalized[11] != '-')
+        // Length 17 is "R1-" plus three 4-character groups and two dashes; dashes must sit at
+        // indexes 2, 7 and 12, e.g. "R1-AB12-CD34-EF56".
+        if (normalized.Length != 17 || !normalized.StartsWith("R1-", StringComparison.Ordinal) ||
+            normalized[7] != '-' || normalized[12] != '-')
         {
             return false;
         }
@@ -61,7 +61,7 @@ public readonly record struct DeviceId
         // non-ASCII letters are rejected.
         for (var i = 3; i < normalized.Length; i++)
         {
-            if (i is 6 or 11)
+            if (i is 7 or 12)
             {
                 continue;
             }
