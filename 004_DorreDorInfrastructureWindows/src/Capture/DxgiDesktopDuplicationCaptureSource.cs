@@ -84,7 +84,7 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
             {
                 // The 100 ms timeout bounds how long a cancellation request waits before the loop
                 // condition is checked again.
-                duplication!.AcquireNextFrame(timeoutInMilliseconds: 100, out _, out resource);
+                duplication!.AcquireNextFrame(timeoutInMilliseconds: 100, out _, out resource).CheckError();
                 acquired = true;
                 using ID3D11Texture2D source = resource!.QueryInterface<ID3D11Texture2D>();
                 Texture2DDescription description = source.Description;
@@ -159,7 +159,7 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
         {
             using var dxgiDevice = device.QueryInterface<IDXGIDevice>();
             stage = nameof(IDXGIDevice.GetAdapter);
-            dxgiDevice.GetAdapter(out IDXGIAdapter adapter);
+            dxgiDevice.GetAdapter(out IDXGIAdapter adapter).CheckError();
             using var scopedAdapter = adapter;
             // EnumOutputs throws NotFound once the index passes the last output, which ends the
             // search and leads to the not-found exception below.
@@ -169,7 +169,7 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
                 try
                 {
                     stage = $"{nameof(IDXGIAdapter.EnumOutputs)}[{outputIndex}]";
-                    scopedAdapter.EnumOutputs(outputIndex, out output);
+                    scopedAdapter.EnumOutputs(outputIndex, out output).CheckError();
                     if (output.Description.Monitor != monitor)
                     {
                         output.Dispose();

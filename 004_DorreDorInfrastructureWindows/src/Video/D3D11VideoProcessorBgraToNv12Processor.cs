@@ -86,14 +86,15 @@ internal sealed class D3D11VideoProcessorBgraToNv12Processor : ID3D11BgraToNv12P
             diagnostics.RecordConversionFailure(ConversionStage.VideoInputCopy, exception);
             throw;
         }
+        using var inputView = CreateInputView(videoInput);
+        using var outputView = CreateOutputView(destinationTexture);
         try
         {
             Direct3D11WinRtInterop.ConvertBgraToNv12(
-                device,
-                videoInput,
-                destinationTexture,
-                metadata.Width,
-                metadata.Height);
+                videoContext,
+                videoProcessor!,
+                inputView,
+                outputView);
         }
         catch (Exception exception)
         {
@@ -161,7 +162,7 @@ internal sealed class D3D11VideoProcessorBgraToNv12Processor : ID3D11BgraToNv12P
         };
         try
         {
-            videoDevice.CreateVideoProcessorEnumerator(ref description, out var currentEnumerator);
+            videoDevice.CreateVideoProcessorEnumerator(ref description, out var currentEnumerator).CheckError();
             enumerator = currentEnumerator;
         }
         catch (Exception exception)
@@ -171,7 +172,7 @@ internal sealed class D3D11VideoProcessorBgraToNv12Processor : ID3D11BgraToNv12P
         }
         try
         {
-            videoDevice.CreateVideoProcessor(enumerator, 0, out var currentProcessor);
+            videoDevice.CreateVideoProcessor(enumerator, 0, out var currentProcessor).CheckError();
             videoProcessor = currentProcessor;
             // Size is stored only after both objects exist, so a failed rebuild is retried on the
             // next frame.
@@ -201,7 +202,7 @@ internal sealed class D3D11VideoProcessorBgraToNv12Processor : ID3D11BgraToNv12P
                 sourceTexture,
                 enumerator!,
                 viewDescription,
-                out var view);
+                out var view).CheckError();
             return view;
         }
         catch (Exception exception)
@@ -223,7 +224,7 @@ internal sealed class D3D11VideoProcessorBgraToNv12Processor : ID3D11BgraToNv12P
                 nv12Texture,
                 enumerator!,
                 viewDescription,
-                out var view);
+                out var view).CheckError();
             return view;
         }
         catch (Exception exception)

@@ -8,7 +8,7 @@ public interface IMediaFoundationH264DecoderNative : IDisposable
     /// <summary>
     /// Decodes one encoded payload. The expected size is supplied by the caller.
     /// </summary>
-    DorreDor.Application.Video.DecodedVideoFrame Decode(
+    DorreDor.Application.Video.DecodedVideoFrame? Decode(
         ReadOnlySpan<byte> payload,
         long timestampTicks,
         int expectedWidth,

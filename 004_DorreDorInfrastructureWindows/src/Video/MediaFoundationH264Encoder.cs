@@ -5,6 +5,7 @@ using Vortice.DXGI;
 using Vortice.MediaFoundation;
 using DorreDor.Infrastructure.Windows.Capture;
 using DorreDor.Application.Video;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace DorreDor.Infrastructure.Windows.Video;
 

@@ -3,6 +3,7 @@ using SharpGen.Runtime;
 using Vortice.Direct3D11;
 using Vortice.MediaFoundation;
 using DorreDor.Application.Video;
+using ResultCode = Vortice.MediaFoundation.ResultCode;
 
 namespace DorreDor.Infrastructure.Windows.Video;
 

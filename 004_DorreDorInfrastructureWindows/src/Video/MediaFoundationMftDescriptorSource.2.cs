@@ -25,5 +25,5 @@ internal interface INv12TexturePool : IDisposable
     /// </summary>
     bool TryAcquire(
         DorreDor.Application.Capture.ScreenFrameMetadata metadata,
-        out D3D11Nv12TexturePool.PooledNv12Frame frame);
+        out D3D11Nv12TexturePool.PooledNv12Frame? frame);
 }
