@@ -171,26 +171,21 @@ public sealed class AuthenticatedHandshakeSession : IDisposable
 
     public void Close() => End(Step.Closed);
 
-    public void Dispose()
-    {
-        Close();
-        ephemeralKey.Dispose();
-    }
+    public void Dispose() => Close();
 
+    /// <summary>
+    /// No step runs after this, so the finish key and the ephemeral private key go with it.
+    /// </summary>
     private void End(Step final)
     {
         lock (sync)
         {
             if (step is not (Step.Faulted or Step.Closed)) step = final;
-            ZeroSecrets();
+            if (finishKey is not null) CryptographicOperations.ZeroMemory(finishKey);
+            finishKey = null;
+            transcriptHash = null;
+            ephemeralKey.Dispose();
         }
-    }
-
-    private void ZeroSecrets()
-    {
-        if (finishKey is not null) CryptographicOperations.ZeroMemory(finishKey);
-        finishKey = null;
-        transcriptHash = null;
     }
 
     private void Expect(HandshakeRole role, Step expected)
@@ -211,8 +206,7 @@ public sealed class AuthenticatedHandshakeSession : IDisposable
         }
         catch (Exception exception)
         {
-            step = Step.Faulted;
-            ZeroSecrets();
+            End(Step.Faulted);
             throw exception as CryptographicException
                 ?? new CryptographicException("The peer's handshake message was refused.", exception);
         }
