@@ -108,7 +108,8 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
                     handoff.Offer(frame);
                     FrameArrived?.Invoke(this, frame.Metadata);
                 }
-                finally { staging.Dispose(); }
+                // The frame owns the copy once handed off, so it is released here only on failure.
+                catch { staging.Dispose(); throw; }
             }
             catch (SharpGenException exception) when (exception.ResultCode == ResultCode.WaitTimeout) { continue; }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { break; }
