@@ -60,8 +60,7 @@ bool IsSignedBy(HttpRequest request, string publicKey)
 {
     var timestamp = request.Headers["X-DorreDor-Timestamp"].ToString();
     if (!long.TryParse(timestamp, NumberStyles.None, CultureInfo.InvariantCulture, out var seconds)
-        || seconds is < -62135596800 or > 253402300799
-        || (DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds(seconds)).Duration() > clockSkew)
+        || Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - seconds) > clockSkew.TotalSeconds)
         return false;
 
     Span<byte> signature = stackalloc byte[256];

@@ -70,7 +70,7 @@ public sealed class SessionTransportLifecycle : IDisposable
     {
         lock (sync)
         {
-            if (state is SessionTransportState.Closing or SessionTransportState.Closed or SessionTransportState.Terminated) return;
+            if (IsClosingOrEnded) return;
             state = wasEncrypted ? SessionTransportState.Degraded : SessionTransportState.Faulted;
         }
     }
@@ -81,7 +81,7 @@ public sealed class SessionTransportLifecycle : IDisposable
     {
         lock (sync)
         {
-            if (state is SessionTransportState.Closing or SessionTransportState.Closed or SessionTransportState.Terminated)
+            if (IsClosingOrEnded)
                 throw InvalidMove(SessionTransportState.Closing);
             state = SessionTransportState.Closing;
         }
@@ -107,6 +107,9 @@ public sealed class SessionTransportLifecycle : IDisposable
 
         ephemeralState.Clear();
     }
+
+    private bool IsClosingOrEnded =>
+        state is SessionTransportState.Closing or SessionTransportState.Closed or SessionTransportState.Terminated;
 
     private void Move(SessionTransportState target, params SessionTransportState[] allowedFrom)
     {
