@@ -32,7 +32,7 @@ internal static class MediaFoundationMftAttributeReader
 public sealed class MediaFoundationMftDescriptorSource(MediaFoundationLifetime lifetime) : IMediaFoundationMftDescriptorSource
 {
     private const uint HardwareEnumerationFlags = 0x4;
-    private const uint DefaultEnumerationFlags = 0;
+    private const uint DefaultEnumerationFlags = 0x3F;
 
     public ValueTask<IReadOnlyList<MediaFoundationMftDescriptor>> EnumerateAsync(CancellationToken cancellationToken)
     {
