@@ -103,7 +103,7 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
                 });
                 try
                 {
-                    deviceLease.NativeDevice.ImmediateContext.CopyResource(source, staging);
+                    deviceLease.NativeDevice.ImmediateContext.CopyResource(staging, source);
                     var frame = new DxgiDesktopFrame(staging);
                     handoff.Offer(frame);
                     FrameArrived?.Invoke(this, frame.Metadata);
@@ -113,6 +113,9 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
             }
             catch (SharpGenException exception) when (exception.ResultCode == ResultCode.WaitTimeout) { continue; }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { break; }
+            // Any other failure, such as lost access after a display mode change, ends capture;
+            // the source shows it as Faulted, and StopAsync then lets it be started again.
+            catch { state = CaptureSessionState.Faulted; throw; }
             finally
             {
                 resource?.Dispose();
@@ -211,7 +214,7 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
         {
             var source = texture ?? throw new ObjectDisposedException(nameof(DxgiDesktopFrame));
             var description = source.Description;
-            var device = source.Device;
+            using var device = source.Device;
             var copy = device.CreateTexture2D(new Texture2DDescription
             {
                 Width = description.Width,
@@ -223,7 +226,7 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
                 Usage = ResourceUsage.Default,
                 BindFlags = BindFlags.ShaderResource
             });
-            device.ImmediateContext.CopyResource(source, copy);
+            device.ImmediateContext.CopyResource(copy, source);
             return copy;
         }
         /// <summary>

@@ -44,8 +44,9 @@ internal sealed class WindowsCapturedFrame : ID3D11TextureFrame
             var textureGuid = typeof(ID3D11Texture2D).GUID;
             Marshal.ThrowExceptionForHR(access.GetInterface(ref textureGuid, out var texturePointer));
             using var source = new ID3D11Texture2D(texturePointer);
+            using var device = source.Device;
             // A plain single-level copy the consumer may read as a shader resource.
-            var copy = source.Device.CreateTexture2D(source.Description with
+            var copy = device.CreateTexture2D(source.Description with
             {
                 MipLevels = 1,
                 ArraySize = 1,
@@ -55,7 +56,7 @@ internal sealed class WindowsCapturedFrame : ID3D11TextureFrame
                 CPUAccessFlags = CpuAccessFlags.None,
                 MiscFlags = ResourceOptionFlags.None
             });
-            source.Device.ImmediateContext.CopyResource(source, copy);
+            device.ImmediateContext.CopyResource(copy, source);
             return copy;
         }
         finally

@@ -79,7 +79,7 @@ internal sealed class D3D11VideoProcessorBgraToNv12Processor : ID3D11BgraToNv12P
         {
             // CopyResource requires the source to match the copy's size and format; metadata is
             // assumed to describe the source texture.
-            device.ImmediateContext.CopyResource(sourceTexture, videoInput);
+            device.ImmediateContext.CopyResource(videoInput, sourceTexture);
         }
         catch (Exception exception)
         {
