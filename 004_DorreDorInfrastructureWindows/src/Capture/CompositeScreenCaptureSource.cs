@@ -35,10 +35,12 @@ internal sealed class CompositeScreenCaptureSource : IScreenCaptureSource
             await graphicsCapture.StartAsync(target, cancellationToken).ConfigureAwait(false);
             active = graphicsCapture;
         }
-        catch (Exception exception) when (exception is not ArgumentException and not OperationCanceledException)
+        catch (Exception exception) when (exception is not ArgumentException and not OperationCanceledException
+            && graphicsCapture.State != CaptureSessionState.Running)
         {
             // Graphics capture is missing on this Windows or could not start: duplicate the
-            // desktop instead.
+            // desktop instead. A refused second start while it runs is passed on, so no second
+            // capture starts beside it.
             active = desktopDuplication;
             await desktopDuplication.StartAsync(target, cancellationToken).ConfigureAwait(false);
         }

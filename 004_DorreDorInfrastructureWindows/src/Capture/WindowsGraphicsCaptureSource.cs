@@ -107,7 +107,9 @@ internal sealed class WindowsGraphicsCaptureSource : IScreenCaptureSource, IAsyn
                 $"Windows Graphics Capture start failed at {stage}.",
                 exception);
         }
-        catch
+        // Only a start that got past the state check tears down; a refused start leaves the
+        // running or faulted capture as it is.
+        catch when (State == CaptureSessionState.Starting)
         {
             await DisposeCaptureAsync().ConfigureAwait(false);
             State = CaptureSessionState.Faulted;
