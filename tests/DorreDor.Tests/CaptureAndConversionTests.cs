@@ -99,6 +99,28 @@ public sealed class CaptureAndConversionTests
         Assert.True(textures[1].WasDisposed);
     }
 
+    [Fact]
+    public void FailedResizeLeavesTheRetiredGenerationUnserved()
+    {
+        var textures = new List<TrackedTexture>();
+        var pool = new D3D11Nv12TexturePool((width, _) =>
+        {
+            // The first resize fails, as on a lost device.
+            if (width == 1920 && textures.Count == 1) throw new InvalidOperationException("device lost");
+            var texture = new TrackedTexture();
+            textures.Add(texture);
+            return texture;
+        }, 1);
+        Assert.True(pool.TryAcquire(new ScreenFrameMetadata(1280, 720, 1), out var first));
+        first!.Dispose();
+
+        Assert.Throws<InvalidOperationException>(() => pool.TryAcquire(new ScreenFrameMetadata(1920, 1080, 2), out _));
+
+        Assert.True(pool.TryAcquire(new ScreenFrameMetadata(1280, 720, 3), out var again));
+        Assert.Same(textures[1], again!.NativeTexture);
+        Assert.True(textures[0].WasDisposed);
+    }
+
     /// <summary>
     /// A texture over a dummy pointer that records its release instead of calling into COM.
     /// </summary>

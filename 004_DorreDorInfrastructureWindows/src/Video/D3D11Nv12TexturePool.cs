@@ -102,9 +102,10 @@ internal sealed class D3D11Nv12TexturePool : INv12TexturePool
             return currentGeneration;
         }
 
-        // The old generation is retired before the new one is built, so even if creation throws,
-        // no later frame is served from the wrong size.
+        // The old generation is retired and let go before the new one is built, so even if
+        // creation throws, no later frame is served from it and it is not retired twice.
         if (currentGeneration is not null) Retire(currentGeneration);
+        currentGeneration = null;
 
         var slots = new List<Slot>(capacity);
         try
