@@ -1,6 +1,9 @@
+using DorreDor.Application.Capture;
 using DorreDor.Application.Video;
+using DorreDor.Infrastructure.Windows.Capture;
 using DorreDor.Infrastructure.Windows.Video;
 using SharpGen.Runtime;
+using Vortice.Direct3D11;
 using Vortice.MediaFoundation;
 
 namespace DorreDor.Tests;
@@ -96,6 +99,90 @@ public sealed class EncodingTests
         Assert.Equal(new MediaFoundationTransformMode(unlocked, unlocked), mode);
         Assert.Equal(unlocked ? 1u : null, attributes.Unlock);
         Assert.True(attributes.Disposed);
+    }
+
+    [Fact]
+    public async Task EncoderDisposalWaitsForTheEncodeUnderWay()
+    {
+        var native = new BlockingNativeEncoder();
+        var encoder = new MediaFoundationH264Encoder(
+            new VideoEncoderCapabilities(VideoCodec.H264, true, 1920, 1080, Guid.NewGuid()),
+            new H264EncoderOptions(1920, 1080, 30, 1_000_000),
+            new DeviceProvider(), new NativeFactory(native), new SampleAdapter());
+        var encode = Task.Run(() => encoder.EncodeAsync(new Nv12Frame(), CancellationToken.None).AsTask());
+        native.Entered.Wait();
+
+        var disposal = encoder.DisposeAsync().AsTask();
+        Assert.False(native.Disposed);
+
+        native.Release.Set();
+        Assert.Empty(await encode);
+        await disposal;
+        Assert.True(native.Disposed);
+        Assert.Equal(EncoderStreamState.Closed, encoder.State);
+    }
+
+    private sealed class BlockingNativeEncoder : IMediaFoundationH264EncoderNative
+    {
+        public ManualResetEventSlim Entered { get; } = new();
+
+        public ManualResetEventSlim Release { get; } = new();
+
+        public bool Disposed { get; private set; }
+
+        public IReadOnlyList<EncodedVideoFrame> Encode(IMFSample sample)
+        {
+            Entered.Set();
+            Release.Wait();
+            return [];
+        }
+
+        public void Dispose() => Disposed = true;
+    }
+
+    private sealed class NativeFactory(IMediaFoundationH264EncoderNative native) : IMediaFoundationH264EncoderNativeFactory
+    {
+        public IMediaFoundationH264EncoderNative Create(VideoEncoderCapabilities capabilities, H264EncoderOptions options, ID3D11Device device) => native;
+    }
+
+    private sealed class DeviceProvider : IDirect3D11DeviceProvider, IDirect3D11DeviceLease
+    {
+        public ID3D11Device NativeDevice { get; } = new(IntPtr.Zero);
+
+        public global::Windows.Graphics.DirectX.Direct3D11.IDirect3DDevice Direct3DDevice => throw new NotSupportedException();
+
+        public IDirect3D11DeviceLease Acquire() => this;
+
+        public void Dispose()
+        {
+        }
+    }
+
+    private sealed class SampleAdapter : IMediaFoundationGpuSampleAdapter
+    {
+        public IMediaFoundationGpuSample Create(IGpuNv12Frame frame, TimeSpan duration) => new Sample();
+
+        private sealed class Sample : IMediaFoundationGpuSample, IMediaFoundationNativeSampleAccess
+        {
+            public long TimestampTicks => 0;
+
+            public TimeSpan Duration => TimeSpan.Zero;
+
+            public IMFSample NativeSample { get; } = new(IntPtr.Zero);
+
+            public void Dispose()
+            {
+            }
+        }
+    }
+
+    private sealed class Nv12Frame : IGpuNv12Frame
+    {
+        public ScreenFrameMetadata Metadata { get; } = new(1920, 1080, 1);
+
+        public void Dispose()
+        {
+        }
     }
 
     private sealed class EventSource : IMediaFoundationAsyncEventSource

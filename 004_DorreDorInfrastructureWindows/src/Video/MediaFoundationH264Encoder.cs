@@ -138,7 +138,7 @@ public sealed class MediaFoundationH264Encoder : IFrameEncoder
         });
         try
         {
-            device.ImmediateContext.CopyResource(native.NativeTexture, staging);
+            device.ImmediateContext.CopyResource(staging, native.NativeTexture);
             var mapped = device.ImmediateContext.Map(staging, 0, MapMode.Read, MapFlags.None);
             byte[] packed = new byte[bytes];
             try
@@ -198,22 +198,25 @@ public sealed class MediaFoundationH264Encoder : IFrameEncoder
     }
 
     /// <summary>
-    /// Disposal does not take the gate, so the re-check after WaitAsync in EncodeAsync is what
-    /// keeps a waiting encode off released resources.
+    /// Disposal takes the gate, so an encode already under way finishes before the native encoder
+    /// and device are released; the re-check after WaitAsync in EncodeAsync then keeps a waiting
+    /// encode off released resources.
     /// </summary>
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
-        if (Interlocked.Exchange(ref disposed, 1) != 0) return ValueTask.CompletedTask;
+        if (Interlocked.Exchange(ref disposed, 1) != 0) return;
+        await gate.WaitAsync().ConfigureAwait(false);
         try { nativeEncoder?.Dispose(); }
         finally
         {
             nativeEncoder = null;
             deviceLease.Dispose();
-            gate.Dispose();
+            // The gate is released, not disposed, so encodes still waiting on it wake and fail
+            // the re-check instead of waiting forever.
+            gate.Release();
             // A Faulted state is kept on disposal so callers can still tell a failed stream from a
             // normal close.
             if (State != EncoderStreamState.Faulted) State = EncoderStreamState.Closed;
         }
-        return ValueTask.CompletedTask;
     }
 }
