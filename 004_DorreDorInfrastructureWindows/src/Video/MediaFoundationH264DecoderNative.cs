@@ -15,7 +15,8 @@ namespace DorreDor.Infrastructure.Windows.Video;
 
 /// <summary>
 /// Decodes H.264 payloads through one Media Foundation decoder transform and returns 32-bit frames;
-/// a hardware decoder is preferred over the default enumeration.
+/// the default enumeration is preferred over the hardware one, because Decode drives the transform
+/// synchronously and hardware transforms are asynchronous.
 /// </summary>
 public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264DecoderNative
 {
@@ -44,6 +45,10 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
     /// Used as the frame timestamp when the decoded sample carries none.
     /// </summary>
     private long pendingTimestampTicks;
+    /// <summary>
+    /// Frames pulled while the decoder refused input, returned ahead of later output.
+    /// </summary>
+    private readonly Queue<DecodedVideoFrame> drainedFrames = new();
     /// <summary>
     /// Set to 1 once by Dispose through Interlocked.Exchange, so teardown runs only once.
     /// </summary>
@@ -96,8 +101,8 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
         }
         pendingTimestampTicks = timestampTicks;
         using var sample = CreateInputSample(payload, timestampTicks);
-        // While the decoder refuses input, one output is pulled to make room and the input is
-        // retried; this loop ends only when ProcessInput accepts the sample.
+        // While the decoder refuses input, one output is pulled to make room and kept, and the
+        // input is retried; this loop ends only when ProcessInput accepts the sample.
         while (true)
         {
             try
@@ -107,9 +112,11 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
             }
             catch (SharpGenException ex) when (ex.HResult == (int)Notaccepting)
             {
-                DrainOneOutput();
+                if (DrainOneOutput() is { } drained) drainedFrames.Enqueue(drained);
             }
         }
+
+        if (drainedFrames.TryDequeue(out var earlier)) return earlier;
 
         // Up to eight drains per call, because a drain can return nothing after a format change or
         // an empty status and a frame may follow on a later drain.
@@ -438,10 +445,10 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
                 // Without frame_mbs_only, the height counts field pairs, so it is doubled; for
                 // example, 67 map units gives 2*68*16 = 2176 rows.
                 var codedHeight = checked((int)((2 - (frameMbsOnlyFlag ? 1 : 0)) * (heightInMapUnitsMinus1 + 1) * 16));
-                // Crop offsets are applied in units of two pixels; for example, 1088 coded rows
-                // minus a bottom crop of 4 gives 1080.
+                // Crop offsets are applied in units of two pixels, and of four rows without
+                // frame_mbs_only; for example, 1088 coded rows minus a bottom crop of 4 gives 1080.
                 width = checked(codedWidth - (int)((cropLeft + cropRight) * 2));
-                height = checked(codedHeight - (int)((cropTop + cropBottom) * 2));
+                height = checked(codedHeight - (int)((cropTop + cropBottom) * 2 * (frameMbsOnlyFlag ? 1 : 2)));
                 return width > 0 && height > 0;
             }
             catch
@@ -564,20 +571,20 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
             var inputType = new RegisterTypeInfo { GuidMajorType = MediaTypeGuids.Video, GuidSubtype = H264Subtype };
             MFTEnumEx(
                 TransformCategoryGuids.VideoDecoder,
-                HardwareEnumerationFlags,
+                DefaultEnumerationFlags,
                 inputType,
                 null,
                 out activates,
                 out var count);
             if (count == 0)
             {
-                // Fall back to the default enumeration when no hardware decoder is registered.
+                // Fall back to the hardware enumeration when no synchronous decoder is registered.
                 if (activates != IntPtr.Zero)
                     Marshal.FreeCoTaskMem(activates);
                 activates = IntPtr.Zero;
                 MFTEnumEx(
                     TransformCategoryGuids.VideoDecoder,
-                    DefaultEnumerationFlags,
+                    HardwareEnumerationFlags,
                     inputType,
                     null,
                     out activates,
@@ -585,8 +592,10 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
             }
             if (count == 0)
                 throw new InvalidOperationException("No Media Foundation H.264 decoder MFT is available.");
-            // Only the first activation is taken and wrapped; the array itself is freed in the
-            // finally block.
+            // Only the first activation is taken and wrapped; the others are released here, and the
+            // array itself is freed in the finally block.
+            for (var index = 1; index < count; index++)
+                Marshal.Release(Marshal.ReadIntPtr(activates, index * IntPtr.Size));
             return new IMFActivate(Marshal.ReadIntPtr(activates));
         }
         finally
