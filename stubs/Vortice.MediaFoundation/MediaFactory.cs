@@ -130,7 +130,8 @@ public static class MediaTypeGuids
 
 public static class VideoFormatGuids
 {
-    public static readonly Guid H264Es = new("34363248-0000-0010-8000-00AA00389B71");
+    public static readonly Guid H264 = new("34363248-0000-0010-8000-00AA00389B71");
+    public static readonly Guid H264Es = new("3F40F4F0-5622-4FF8-B6D8-A17A584BEE5E");
     public static readonly Guid Argb32 = new("00000015-0000-0010-8000-00AA00389B71");
     public static readonly Guid Rgb32 = new("00000016-0000-0010-8000-00AA00389B71");
 }

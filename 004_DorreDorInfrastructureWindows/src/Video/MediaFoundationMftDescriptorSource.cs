@@ -51,7 +51,7 @@ public sealed class MediaFoundationMftDescriptorSource(MediaFoundationLifetime l
         var activates = IntPtr.Zero;
         try
         {
-            var mediaType = new RegisterTypeInfo { GuidMajorType = MediaTypeGuids.Video, GuidSubtype = VideoFormatGuids.H264Es };
+            var mediaType = new RegisterTypeInfo { GuidMajorType = MediaTypeGuids.Video, GuidSubtype = VideoFormatGuids.H264 };
             MediaFactory.MFTEnumEx(TransformCategoryGuids.VideoEncoder, HardwareEnumerationFlags, null, mediaType, out activates, out var count);
             var result = new HashSet<Guid>();
             for (var index = 0; index < count; index++)
@@ -76,7 +76,7 @@ public sealed class MediaFoundationMftDescriptorSource(MediaFoundationLifetime l
         var activates = IntPtr.Zero;
         try
         {
-            var mediaType = new RegisterTypeInfo { GuidMajorType = MediaTypeGuids.Video, GuidSubtype = VideoFormatGuids.H264Es };
+            var mediaType = new RegisterTypeInfo { GuidMajorType = MediaTypeGuids.Video, GuidSubtype = VideoFormatGuids.H264 };
             MediaFactory.MFTEnumEx(TransformCategoryGuids.VideoEncoder, DefaultEnumerationFlags, null, mediaType, out activates, out var count);
             var result = new List<MediaFoundationMftDescriptor>((int)count);
             for (var index = 0; index < count; index++)
