@@ -83,6 +83,8 @@ public sealed class AsyncMftEventDriver : IAsyncMftEventDriver
         {
             lock (sync)
             {
+                // A callback still outstanding when processing stopped is dropped, not reported.
+                if (disposed) return;
                 ThrowIfTerminal();
 
                 switch (mediaEvent.Kind)
