@@ -199,6 +199,29 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
         throw new InvalidOperationException("The requested monitor was not found through DXGI output duplication.");
     }
 
+    /// <summary>
+    /// Returns a single-level copy of the texture, readable as a shader resource, that the caller
+    /// owns and must dispose; both capture sources' frames hand out these copies.
+    /// </summary>
+    internal static ID3D11Texture2D CopyTexture(ID3D11Texture2D source)
+    {
+        var description = source.Description;
+        using var device = source.Device;
+        var copy = device.CreateTexture2D(new Texture2DDescription
+        {
+            Width = description.Width,
+            Height = description.Height,
+            MipLevels = 1,
+            ArraySize = 1,
+            Format = description.Format,
+            SampleDescription = new GraphicsSample(1, 0),
+            Usage = ResourceUsage.Default,
+            BindFlags = BindFlags.ShaderResource
+        });
+        device.ImmediateContext.CopyResource(copy, source);
+        return copy;
+    }
+
     private sealed class DxgiDesktopFrame(ID3D11Texture2D texture) : ID3D11TextureFrame
     {
         private ID3D11Texture2D? texture = texture;
@@ -210,25 +233,8 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
         /// Each call returns a new texture copy that the caller owns and must dispose. It throws
         /// once this frame has been disposed.
         /// </summary>
-        public ID3D11Texture2D AcquireTexture()
-        {
-            var source = texture ?? throw new ObjectDisposedException(nameof(DxgiDesktopFrame));
-            var description = source.Description;
-            using var device = source.Device;
-            var copy = device.CreateTexture2D(new Texture2DDescription
-            {
-                Width = description.Width,
-                Height = description.Height,
-                MipLevels = 1,
-                ArraySize = 1,
-                Format = description.Format,
-                SampleDescription = new GraphicsSample(1, 0),
-                Usage = ResourceUsage.Default,
-                BindFlags = BindFlags.ShaderResource
-            });
-            device.ImmediateContext.CopyResource(copy, source);
-            return copy;
-        }
+        public ID3D11Texture2D AcquireTexture() =>
+            CopyTexture(texture ?? throw new ObjectDisposedException(nameof(DxgiDesktopFrame)));
         /// <summary>
         /// Interlocked.Exchange makes sure the texture is disposed at most once, even under
         /// concurrent Dispose calls.

@@ -44,20 +44,7 @@ internal sealed class WindowsCapturedFrame : ID3D11TextureFrame
             var textureGuid = typeof(ID3D11Texture2D).GUID;
             Marshal.ThrowExceptionForHR(access.GetInterface(ref textureGuid, out var texturePointer));
             using var source = new ID3D11Texture2D(texturePointer);
-            using var device = source.Device;
-            // A plain single-level copy the consumer may read as a shader resource.
-            var copy = device.CreateTexture2D(source.Description with
-            {
-                MipLevels = 1,
-                ArraySize = 1,
-                SampleDescription = new Vortice.DXGI.SampleDescription(1, 0),
-                Usage = ResourceUsage.Default,
-                BindFlags = BindFlags.ShaderResource,
-                CPUAccessFlags = CpuAccessFlags.None,
-                MiscFlags = ResourceOptionFlags.None
-            });
-            device.ImmediateContext.CopyResource(copy, source);
-            return copy;
+            return DxgiDesktopDuplicationCaptureSource.CopyTexture(source);
         }
         finally
         {
