@@ -85,7 +85,6 @@ public sealed class AsyncMftEventDriver : IAsyncMftEventDriver
             {
                 // A callback still outstanding when processing stopped is dropped, not reported.
                 if (disposed) return;
-                ThrowIfTerminal();
 
                 switch (mediaEvent.Kind)
                 {
