@@ -87,23 +87,10 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
                 duplication!.AcquireNextFrame(timeoutInMilliseconds: 100, out _, out resource).CheckError();
                 acquired = true;
                 using ID3D11Texture2D source = resource!.QueryInterface<ID3D11Texture2D>();
-                Texture2DDescription description = source.Description;
-                // The copy has one mip level, one array slice and no multisampling, and it is
-                // bindable as a shader resource for consumers.
-                var staging = deviceLease!.NativeDevice.CreateTexture2D(new Texture2DDescription
-                {
-                    Width = description.Width,
-                    Height = description.Height,
-                    MipLevels = 1,
-                    ArraySize = 1,
-                    Format = description.Format,
-                    SampleDescription = new GraphicsSample(1, 0),
-                    Usage = ResourceUsage.Default,
-                    BindFlags = BindFlags.ShaderResource
-                });
+                // The duplication's surface is reused for the next frame, so the frame keeps a copy.
+                var staging = CopyTexture(source);
                 try
                 {
-                    deviceLease.NativeDevice.ImmediateContext.CopyResource(staging, source);
                     var frame = new DxgiDesktopFrame(staging);
                     handoff.Offer(frame);
                     FrameArrived?.Invoke(this, frame.Metadata);
@@ -200,8 +187,9 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
     }
 
     /// <summary>
-    /// Returns a single-level copy of the texture, readable as a shader resource, that the caller
-    /// owns and must dispose; both capture sources' frames hand out these copies.
+    /// Returns a copy of the texture with one mip level, one array slice and no multisampling,
+    /// bindable as a shader resource, that the caller owns and must dispose; the capture loop and
+    /// both capture sources' frames make their copies here.
     /// </summary>
     internal static ID3D11Texture2D CopyTexture(ID3D11Texture2D source)
     {
