@@ -1,5 +1,3 @@
-using Vortice.MediaFoundation;
-
 namespace DorreDor.Infrastructure.Windows.Video;
 
 /// <summary>
