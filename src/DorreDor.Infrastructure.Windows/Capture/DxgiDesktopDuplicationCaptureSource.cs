@@ -4,7 +4,6 @@ using Vortice.DXGI;
 using DorreDor.Application.Capture;
 using DorreDor.Application.Video;
 using ResourceUsage = Vortice.Direct3D11.ResourceUsage;
-using GraphicsSample = Vortice.DXGI.SampleDescription;
 using ResultCode = Vortice.DXGI.ResultCode;
 
 namespace DorreDor.Infrastructure.Windows.Capture;
@@ -202,7 +201,7 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
             MipLevels = 1,
             ArraySize = 1,
             Format = description.Format,
-            SampleDescription = new GraphicsSample(1, 0),
+            SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default,
             BindFlags = BindFlags.ShaderResource
         });

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using DorreDor.Application.Capture;
 using Vortice.Direct3D11;
-using GraphicsCaptureFrame = global::Windows.Graphics.Capture.Direct3D11CaptureFrame;
+using Direct3D11CaptureFrame = global::Windows.Graphics.Capture.Direct3D11CaptureFrame;
 
 namespace DorreDor.Infrastructure.Windows.Capture;
 
@@ -23,9 +23,9 @@ internal interface IDirect3DDxgiInterfaceAccess
 /// </summary>
 internal sealed class WindowsCapturedFrame : ID3D11TextureFrame
 {
-    private GraphicsCaptureFrame? frame;
+    private Direct3D11CaptureFrame? frame;
 
-    public WindowsCapturedFrame(GraphicsCaptureFrame frame)
+    public WindowsCapturedFrame(Direct3D11CaptureFrame frame)
     {
         ArgumentNullException.ThrowIfNull(frame);
         this.frame = frame;

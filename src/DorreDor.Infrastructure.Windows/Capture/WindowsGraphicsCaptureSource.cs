@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using DorreDor.Application.Capture;
 using DorreDor.Application.Video;
-using GraphicsCaptureFramePool = global::Windows.Graphics.Capture.Direct3D11CaptureFramePool;
+using Direct3D11CaptureFramePool = global::Windows.Graphics.Capture.Direct3D11CaptureFramePool;
 using GraphicsCaptureItem = global::Windows.Graphics.Capture.GraphicsCaptureItem;
 using GraphicsCaptureSession = global::Windows.Graphics.Capture.GraphicsCaptureSession;
 
@@ -22,7 +22,7 @@ internal sealed class WindowsGraphicsCaptureSource : IScreenCaptureSource, IAsyn
     private readonly IDirect3D11DeviceProvider _deviceProvider;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private IDirect3D11DeviceLease? _deviceLease;
-    private GraphicsCaptureFramePool? _framePool;
+    private Direct3D11CaptureFramePool? _framePool;
     private GraphicsCaptureSession? _session;
     private GraphicsCaptureItem? _item;
 
@@ -79,7 +79,7 @@ internal sealed class WindowsGraphicsCaptureSource : IScreenCaptureSource, IAsyn
             stage = "Direct3D11CaptureFramePool.CreateFreeThreaded";
             // The free-threaded pool raises FrameArrived on a worker thread, not the caller's
             // thread. Two buffers let one frame be read while the next is written.
-            _framePool = GraphicsCaptureFramePool.CreateFreeThreaded(
+            _framePool = Direct3D11CaptureFramePool.CreateFreeThreaded(
                 _deviceLease.Direct3DDevice,
                 global::Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized,
                 numberOfBuffers: 2,
@@ -220,7 +220,7 @@ internal sealed class WindowsGraphicsCaptureSource : IScreenCaptureSource, IAsyn
     /// Runs on a pool worker thread. The handoff receives the frame before subscribers get its
     /// metadata.
     /// </summary>
-    private void OnFrameArrived(GraphicsCaptureFramePool sender, object args)
+    private void OnFrameArrived(Direct3D11CaptureFramePool sender, object args)
     {
         var frame = sender.TryGetNextFrame();
         var captured = new WindowsCapturedFrame(frame);
