@@ -7,9 +7,9 @@ namespace DorreDor.Contracts.Transport;
 public sealed class RelayJoinProtocol
 {
     /// <summary>
-    /// 16 MiB plus 1024 bytes, leaving room above the data payload cap.
+    /// The data payload cap (16 MiB) plus 1024 bytes of headroom.
     /// </summary>
-    public const int MaximumFrameLength = 16 * 1024 * 1024 + 1024;
+    public const int MaximumFrameLength = RelayDataProtocol.MaximumPayloadLength + 1024;
 
     public static byte[] CreateJoinFrame(ReadOnlySpan<byte> ticket)
     {

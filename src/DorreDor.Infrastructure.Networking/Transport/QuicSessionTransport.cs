@@ -21,7 +21,7 @@ public sealed class QuicSessionTransport : ISessionTransport, IAsyncDisposable, 
     /// Upper bound on a length-prefixed frame read from the relay; a declared length of zero, a
     /// negative length or anything above this is rejected before the buffer is allocated.
     /// </summary>
-    private const int MaximumRelayFrameBytes = 16778240;
+    private const int MaximumRelayFrameBytes = RelayJoinProtocol.MaximumFrameLength;
 
     private readonly SessionTransportLifecycle lifecycle;
     private readonly IRelayTicketClient? ticketClient;

@@ -14,7 +14,7 @@ namespace DorreDor.Infrastructure.Windows.Video;
 public sealed class MediaFoundationH264EncoderNativeFactory : IMediaFoundationH264EncoderNativeFactory
 {
     private const uint MftEnumFlagHardware = 0x4;
-    private static readonly Guid H264Subtype = new("34363248-0000-0010-8000-00AA00389B71");
+    private static readonly Guid H264Subtype = VideoFormatGuids.H264;
     private static readonly Guid Nv12Subtype = new("3231564E-0000-0010-8000-00AA00389B71");
     private readonly MediaFoundationLifetime lifetime;
     private readonly MediaFoundationTransformModeConfigurator transformModeConfigurator;
