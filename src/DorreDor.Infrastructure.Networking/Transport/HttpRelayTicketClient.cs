@@ -1,5 +1,9 @@
 using System.Net.Http.Json;
+using System.Text;
+using DorreDor.Application.Devices;
 using DorreDor.Application.Transport;
+using DorreDor.Contracts.Transport;
+using DorreDor.Infrastructure.Networking.Sessions;
 
 namespace DorreDor.Infrastructure.Networking.Transport;
 
@@ -9,15 +13,15 @@ namespace DorreDor.Infrastructure.Networking.Transport;
 /// </summary>
 internal sealed class HttpRelayTicketClient : IRelayTicketClient
 {
-    private readonly System.Net.Http.HttpClient _client;
+    private readonly HttpClient _client;
 
-    public HttpRelayTicketClient(System.Net.Http.HttpClient client)
+    public HttpRelayTicketClient(HttpClient client)
     {
         _client = client;
     }
 
     public async Task<RelayTicketLease> AcquireAsync(
-        DorreDor.Application.Devices.RegisteredDeviceIdentity participant,
+        RegisteredDeviceIdentity participant,
         Guid requestId,
         RelayEndpoint relayEndpoint,
         CancellationToken cancellationToken)
@@ -34,13 +38,13 @@ internal sealed class HttpRelayTicketClient : IRelayTicketClient
         var path = $"/v1/sessions/{requestId:D}/relay-ticket";
         using var request = new HttpRequestMessage(HttpMethod.Post, path);
         // Signing uses the same relative path as the request line, so both must change together.
-        DorreDor.Infrastructure.Networking.Sessions.EcdsaDeviceRequestAuthenticator.Apply(request, participant, path);
+        EcdsaDeviceRequestAuthenticator.Apply(request, participant, path);
         using var response = await _client
             .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
             .ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         var payload = await response.Content
-            .ReadFromJsonAsync<DorreDor.Contracts.Transport.RelayConnectionTicketResponse>(cancellationToken)
+            .ReadFromJsonAsync<RelayConnectionTicketResponse>(cancellationToken)
             .ConfigureAwait(false) ?? throw new InvalidDataException("The control plane returned an empty relay ticket response.");
         // The ticket must be non-blank, echo this session and device exactly (ordinal comparison),
         // carry a positive epoch and expire after now.
@@ -55,7 +59,7 @@ internal sealed class HttpRelayTicketClient : IRelayTicketClient
 
         // The ticket text is passed on as its UTF-8 bytes, not decoded.
         return new RelayTicketLease(
-            new SessionConnectionTicket(System.Text.Encoding.UTF8.GetBytes(payload.Ticket)),
+            new SessionConnectionTicket(Encoding.UTF8.GetBytes(payload.Ticket)),
             payload.ConnectionEpoch,
             payload.ExpiresAtUtc);
     }

@@ -4,6 +4,7 @@ using System.Net.Quic;
 using System.Net.Security;
 using System.Runtime.Versioning;
 using System.Security.Authentication;
+using System.Text;
 using DorreDor.Application.Transport;
 using DorreDor.Contracts.Transport;
 
@@ -110,9 +111,9 @@ public sealed class QuicSessionTransport : ISessionTransport, IAsyncDisposable, 
 
             // The peer-ready frame carries the paired device id after this prefix; the id must
             // match the expected peer exactly and case-sensitively, or the connection is faulted.
-            var expectedPrefix = System.Text.Encoding.UTF8.GetBytes("ready:");
+            var expectedPrefix = Encoding.UTF8.GetBytes("ready:");
             var actual = ready[expectedPrefix.Length..];
-            if (!string.Equals(System.Text.Encoding.UTF8.GetString(actual), request.PeerIdentity.DeviceId, StringComparison.Ordinal))
+            if (!string.Equals(Encoding.UTF8.GetString(actual), request.PeerIdentity.DeviceId, StringComparison.Ordinal))
             {
                 throw new InvalidDataException("Relay peer binding is invalid.");
             }
@@ -256,8 +257,7 @@ public sealed class QuicSessionTransport : ISessionTransport, IAsyncDisposable, 
     private async Task<byte[]> ReceiveHandshakeAsync(CancellationToken cancellationToken)
     {
         var frame = await ReadFrameAsync(controlStream ?? throw new InvalidOperationException("The control stream is unavailable."), cancellationToken).ConfigureAwait(false);
-        ReadOnlyMemory<byte> handshake = default;
-        if (!RelayDataProtocol.TryGetHandshakeFrame(frame, out handshake))
+        if (!RelayDataProtocol.TryGetHandshakeFrame(frame, out var handshake))
         {
             throw new InvalidDataException("The relay handshake frame is invalid.");
         }

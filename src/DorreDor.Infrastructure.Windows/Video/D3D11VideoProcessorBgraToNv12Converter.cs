@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Vortice.Direct3D11;
+using DorreDor.Application.Capture;
 using DorreDor.Application.Video;
 using DorreDor.Infrastructure.Windows.Capture;
 
@@ -17,7 +18,7 @@ public sealed class D3D11VideoProcessorBgraToNv12Converter : IGpuBgraToNv12Conve
     /// Serializes conversions, because the shared immediate context and the pool must not be used
     /// from two threads at once.
     /// </summary>
-    private readonly System.Threading.SemaphoreSlim gate = new(1, 1);
+    private readonly SemaphoreSlim gate = new(1, 1);
     private int disposed;
 
     internal D3D11VideoProcessorBgraToNv12Converter(
@@ -159,7 +160,7 @@ public sealed class D3D11VideoProcessorBgraToNv12Converter : IGpuBgraToNv12Conve
     }
 
     private static void ValidateDimensions(
-        DorreDor.Application.Capture.ScreenFrameMetadata metadata)
+        ScreenFrameMetadata metadata)
     {
         // NV12 stores chroma at half resolution in both axes, so odd sizes are rejected; 1920x1080
         // passes, 1921x1080 throws.

@@ -1,5 +1,4 @@
-using Vortice.Direct3D11;
-using Vortice.MediaFoundation;
+using DorreDor.Application.Video;
 
 namespace DorreDor.Infrastructure.Windows.Video;
 
@@ -8,7 +7,7 @@ public interface IMediaFoundationH264DecoderNative : IDisposable
     /// <summary>
     /// Decodes one encoded payload. The expected size is supplied by the caller.
     /// </summary>
-    DorreDor.Application.Video.DecodedVideoFrame? Decode(
+    DecodedVideoFrame? Decode(
         ReadOnlySpan<byte> payload,
         long timestampTicks,
         int expectedWidth,

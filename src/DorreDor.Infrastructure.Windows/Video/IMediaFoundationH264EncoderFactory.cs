@@ -1,3 +1,4 @@
+using DorreDor.Application.Video;
 using Vortice.Direct3D11;
 using Vortice.MediaFoundation;
 
@@ -5,9 +6,9 @@ namespace DorreDor.Infrastructure.Windows.Video;
 
 public interface IMediaFoundationH264EncoderFactory
 {
-    DorreDor.Application.Video.IFrameEncoder Create(
-        DorreDor.Application.Video.VideoEncoderCapabilities capabilities,
-        DorreDor.Application.Video.H264EncoderOptions options);
+    IFrameEncoder Create(
+        VideoEncoderCapabilities capabilities,
+        H264EncoderOptions options);
 }
 
 public interface IMediaFoundationH264EncoderNativeFactory
@@ -17,8 +18,8 @@ public interface IMediaFoundationH264EncoderNativeFactory
     /// textures.
     /// </summary>
     IMediaFoundationH264EncoderNative Create(
-        DorreDor.Application.Video.VideoEncoderCapabilities capabilities,
-        DorreDor.Application.Video.H264EncoderOptions options,
+        VideoEncoderCapabilities capabilities,
+        H264EncoderOptions options,
         ID3D11Device device);
 }
 
@@ -27,6 +28,6 @@ public interface IMediaFoundationH264EncoderNative : IDisposable
     /// <summary>
     /// Returns a list because one input sample may yield zero or several encoded frames.
     /// </summary>
-    IReadOnlyList<DorreDor.Application.Video.EncodedVideoFrame> Encode(
+    IReadOnlyList<EncodedVideoFrame> Encode(
         IMFSample sample);
 }

@@ -11,7 +11,7 @@ namespace DorreDor.Infrastructure.Windows.Video;
 /// re-arms itself.
 /// </summary>
 [SupportedOSPlatform("windows10.0.19041")]
-internal sealed class MediaFoundationAsyncEventCallback : CallbackBase, Vortice.MediaFoundation.IMFAsyncCallback
+internal sealed class MediaFoundationAsyncEventCallback : CallbackBase, IMFAsyncCallback
 {
     private readonly IMFMediaEventGenerator eventGenerator;
     private readonly Action<AsyncMftEvent> publish;

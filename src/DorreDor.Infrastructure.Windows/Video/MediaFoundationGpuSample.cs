@@ -30,13 +30,13 @@ public sealed class MediaFoundationGpuSampleAdapter : IMediaFoundationGpuSampleA
         ArgumentNullException.ThrowIfNull(frame);
         // Zero or negative durations are rejected because they become the sample's SampleDuration.
         ArgumentOutOfRangeException.ThrowIfLessThanOrEqual(duration, TimeSpan.Zero);
-        if (frame is not ID3D11Nv12TextureFrame) throw new ArgumentException(
+        if (frame is not ID3D11Nv12TextureFrame textureFrame) throw new ArgumentException(
             "The frame must expose a Windows D3D11 NV12 texture.", nameof(frame));
         try
         {
             // Timestamp and duration pass through as TimeSpan ticks, the same 100 ns unit Media
             // Foundation uses.
-            var nativeSample = nativeFactory.Create(((ID3D11Nv12TextureFrame)frame).NativeTexture,
+            var nativeSample = nativeFactory.Create(textureFrame.NativeTexture,
                 frame.Metadata.TimestampTicks, duration.Ticks);
             diagnostics?.SampleCreated();
             return new MediaFoundationGpuSample(frame, nativeSample, duration);

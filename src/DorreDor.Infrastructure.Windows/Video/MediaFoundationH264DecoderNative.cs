@@ -189,11 +189,11 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
             {
                 transform.ProcessOutput(ProcessOutputFlags.None, 1, ref output, out status);
             }
-            catch (SharpGenException ex) when (ex.HResult == (int)Vortice.MediaFoundation.ResultCode.TransformNeedMoreInput)
+            catch (SharpGenException ex) when (ex.HResult == (int)TransformNeedMoreInput)
             {
                 return null;
             }
-            catch (SharpGenException ex) when (ex.HResult == (int)Vortice.MediaFoundation.ResultCode.TransformStreamChange)
+            catch (SharpGenException ex) when (ex.HResult == (int)TransformStreamChange)
             {
                 ConfigureOutputTypeIfAvailable();
                 return null;
@@ -251,9 +251,8 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
                 throw new InvalidDataException($"The H.264 decoder returned an output frame without valid dimensions or stride. Width={width}, Height={height}, CurrentLength={currentLength}, ExpectedLength={expectedLength}.");
             // Exactly width*height*4 bytes are copied, so any padding past the frame in a larger
             // buffer is dropped.
-            var length = expectedLength;
-            var bgra = new byte[length];
-            Marshal.Copy(scanline0, bgra, 0, length);
+            var bgra = new byte[expectedLength];
+            Marshal.Copy(scanline0, bgra, 0, expectedLength);
             long timestamp;
             try
             {

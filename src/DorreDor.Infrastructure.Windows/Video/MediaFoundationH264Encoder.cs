@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Threading;
 using Vortice.Direct3D11;
@@ -148,7 +149,7 @@ public sealed class MediaFoundationH264Encoder : IFrameEncoder
                 // buffer drops the padding.
                 for (var row = 0; row < height; row++)
                 {
-                    System.Runtime.InteropServices.Marshal.Copy(
+                    Marshal.Copy(
                         nint.Add(mapped.DataPointer, checked(row * (int)mapped.RowPitch)),
                         packed, target, width);
                     target += width;
@@ -160,7 +161,7 @@ public sealed class MediaFoundationH264Encoder : IFrameEncoder
                 // resolution.
                 for (var row = 0; row < height / 2; row++)
                 {
-                    System.Runtime.InteropServices.Marshal.Copy(
+                    Marshal.Copy(
                         nint.Add(uvSource, checked(row * (int)mapped.RowPitch)), packed, target, width);
                     target += width;
                 }
@@ -177,7 +178,7 @@ public sealed class MediaFoundationH264Encoder : IFrameEncoder
                 try
                 {
                     if (maxLength < bytes) throw new InvalidOperationException("Software encoder buffer is too small.");
-                    System.Runtime.InteropServices.Marshal.Copy(packed, 0, data, bytes);
+                    Marshal.Copy(packed, 0, data, bytes);
                 }
                 finally { buffer.Unlock(); }
                 // CurrentLength must be set after Unlock, or the encoder treats the buffer as

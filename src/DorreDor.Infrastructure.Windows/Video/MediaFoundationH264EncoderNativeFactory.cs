@@ -96,7 +96,7 @@ public sealed class MediaFoundationH264EncoderNativeFactory : IMediaFoundationH2
                 device,
                 lifetime,
                 transformModeConfigurator,
-                diagnostics!);
+                diagnostics);
             // Ownership has passed to the encoder. Clearing the local stops the finally block from
             // disposing an activation the encoder now uses.
             selectedActivation = null;
