@@ -87,15 +87,15 @@ internal sealed class DxgiDesktopDuplicationCaptureSource : IScreenCaptureSource
                 acquired = true;
                 using ID3D11Texture2D source = resource!.QueryInterface<ID3D11Texture2D>();
                 // The duplication's surface is reused for the next frame, so the frame keeps a copy.
-                var staging = CopyTexture(source);
+                var copy = CopyTexture(source);
                 try
                 {
-                    var frame = new DxgiDesktopFrame(staging);
+                    var frame = new DxgiDesktopFrame(copy);
                     handoff.Offer(frame);
                     FrameArrived?.Invoke(this, frame.Metadata);
                 }
                 // The frame owns the copy once handed off, so it is released here only on failure.
-                catch { staging.Dispose(); throw; }
+                catch { copy.Dispose(); throw; }
             }
             catch (SharpGenException exception) when (exception.ResultCode == ResultCode.WaitTimeout) { continue; }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { break; }

@@ -329,7 +329,7 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
         try
         {
             using var buffer = MFCreateMemoryBuffer(payload.Length);
-            buffer.Lock(out var scanline0, out var maxLength, out _);
+            buffer.Lock(out var data, out var maxLength, out _);
             try
             {
                 if (payload.Length > maxLength)
@@ -337,7 +337,7 @@ public sealed class MediaFoundationH264DecoderNative : IMediaFoundationH264Decod
                 var copied = payload.ToArray();
                 try
                 {
-                    Marshal.Copy(copied, 0, scanline0, copied.Length);
+                    Marshal.Copy(copied, 0, data, copied.Length);
                 }
                 finally
                 {
