@@ -1,14 +1,10 @@
-using System.Security.Cryptography;
 using DorreDor.Application.Devices;
+using DorreDor.Infrastructure.Windows.Devices;
 
 namespace DorreDor.Tests;
 
 internal static class TestIdentities
 {
-    public static RegisteredDeviceIdentity Create(string deviceId)
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        return new RegisteredDeviceIdentity(deviceId,
-            new DeviceIdentityKey(Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()), key.ExportPkcs8PrivateKey()));
-    }
+    public static RegisteredDeviceIdentity Create(string deviceId) =>
+        new(deviceId, new EcdsaDeviceIdentityFactory().Create());
 }
